@@ -1114,11 +1114,11 @@ namespace CaltaFen.ROL.DataState.CSModel
             if (Convert.ToInt32(Provider["SelectedIndex"]) == 7)//ToDo
             {
                 // 工具栏的状态
-                tb.SetItemState("Upload", true, true);
-                tb.SetItemState("Confirm", true, true);
-                tb.SetItemState("Reject", true, true);
-                tb.SetItemState("Submit", true, true);
-                tb.SetItemState("Return", true, true);
+                tb.ItemStateSet("Upload", true, true);
+                tb.ItemStateSet("Confirm", true, true);
+                tb.ItemStateSet("Reject", true, true);
+                tb.ItemStateSet("Submit", true, true);
+                tb.ItemStateSet("Return", true, true);
             }
 
             // The statistics tab is at index 4 in every tab layout, so its toolbar state is fixed.

@@ -1,0 +1,59 @@
+using System;
+using CaltaFen.ROL.UI.Core;
+using Example;
+using Stubs;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// A fresh page on the example's host data: the task 1 opened for unit A in period 202612, in a
+    /// data area of the test's own, so that the upload manager's state of other tests stays apart.
+    /// </summary>
+    public abstract class PortalTest
+    {
+        protected const string Period = "202612";
+        protected readonly string Area = "T" + Guid.NewGuid().ToString("N");
+        protected readonly Portal Portal = new Portal();
+
+        protected PortalTest()
+        {
+            Portal.LoadHostData("host.json");
+        }
+
+        /// <summary>Opens the task for the unit and loads the toolbar and the tabs.</summary>
+        protected void Open(int taskId = 1, string unit = "A")
+        {
+            Run("ModelNDataInputEntityTree Load TaskInfo={0},{1},1,{2} CurrentEntity={3}", taskId, Period, Area, unit);
+            Run("ModelNDataUploadToolBar Load");
+            Run("ModelNDataUploadTab Tab");
+        }
+
+        protected string Run(string line, params object[] args)
+        {
+            return Portal.Run(string.Format(line, args));
+        }
+
+        protected static HostStore Host
+        {
+            get { return HostStore.Data; }
+        }
+
+        protected IProvider Tab
+        {
+            get { return Portal.Domain.FindModel("ModelNDataUploadTab").Provider; }
+        }
+
+        protected IProvider Bar
+        {
+            get { return Portal.Domain.FindModel("ModelNDataUploadToolBar").Provider; }
+        }
+
+        protected IProvider Page(string name)
+        {
+            return Portal.Domain.FindModel(name).Provider;
+        }
+    }
+}
