@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using CaltaFen.Nep;
+using CaltaFen.ROL.DataState;
+using CaltaFen.ROL.DataState.CSModel;
 using CaltaFen.ROL.UI.Core;
 using Example;
 using Stubs;
@@ -49,6 +54,39 @@ namespace Tests
         protected IProvider Bar
         {
             get { return Portal.Domain.FindModel("ModelNDataUploadToolBar").Provider; }
+        }
+
+        protected static DataUploadManager Manager
+        {
+            get { return DataUploadManager.Instance; }
+        }
+
+        protected readonly Context Context = new Context();
+
+        protected RolDataState State(string unit, int taskId = 1)
+        {
+            return Manager.GetCurrentState(taskId, Period, Area, unit);
+        }
+
+        /// <summary>Uploads the units of task 1 whole, past the toolbar.</summary>
+        protected void Upload(params string[] units)
+        {
+            Manager.UploadBatch(Context, 1, Period, Area, units.ToList(), "", true);
+        }
+
+        protected ModelTDataUploadTab TabModel
+        {
+            get { return (ModelTDataUploadTab)Portal.Domain.FindModel("ModelNDataUploadTab"); }
+        }
+
+        protected List<MyTableItem> Grid
+        {
+            get { return (List<MyTableItem>)Tab["GridData"]; }
+        }
+
+        protected Dictionary<string, object> Counts
+        {
+            get { return (Dictionary<string, object>)Bar["ItemData"]; }
         }
 
         protected IProvider Page(string name)

@@ -294,7 +294,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                     temp.FormNames = new List<string>();
                     temp.Illustrates = new List<string>();
                     temp.UploadCount = ohr.Order;
-                    temp.UploadTime = ohr.OperateTime.ToString("YYYY-MM-dd HH:mm:ss");
+                    temp.UploadTime = ohr.OperateTime.ToString("yyyy-MM-dd HH:mm:ss");
                     foreach (KeyValuePair<int, string> keyvalue in ohr.FormAndComment)
                     {
                         var formId = keyvalue.Key;
@@ -990,11 +990,6 @@ namespace CaltaFen.ROL.DataState.CSModel
                                     break;
 
                             }
-                            // Reassigning these times overwrites the dashes set for not-uploaded
-                            // units, so this path shows times even for those rows.
-                            temp.FirstUploadTime = record.FirstUploadTime.ToString();
-                            temp.LastUploadTime = record.LastUploadTime.ToString();
-
                             myTableItemList.Add(temp);
                         }
                     }

@@ -686,7 +686,10 @@ namespace CaltaFen.ROL.DataState.CSModel
                     if (!expire)
                         operateEntitys.Add(statisticRecord[i].EntityKey);
                     else
+                    {
+                        hadUpdataExpire = true;
                         updataExpireCount++;
+                    }
                     entitysState.Add(statisticRecord[i].EntityKey, Constants.Original);
                 }
 
@@ -732,8 +735,8 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 this.UpdateStatisticInfo();
 
-                // hadUpdataExpire is initialised false and never assigned, so this branch is not
-                // taken as the code stands. The else branch reports against operateEntitys.Count.
+                // After the deadline the skipped not-uploaded units are reported. Otherwise the
+                // message reports against operateEntitys.Count.
                 if (hadUpdataExpire && updataExpireCount != 0)
                     this.SendMessage(
                         "有" + updataExpireCount + "家单位" + StaticName.Upload + "失败，" +
