@@ -29,9 +29,9 @@ namespace Tests
         }
 
         /// <summary>Opens the task for the unit and loads the toolbar and the tabs.</summary>
-        protected void Open(int taskId = 1, string unit = "A")
+        protected void Open(int taskId = 1, string unit = "A", string period = Period)
         {
-            Run("ModelNDataInputEntityTree Load TaskInfo={0},{1},1,{2} CurrentEntity={3}", taskId, Period, Area, unit);
+            Run("ModelNDataInputEntityTree Load TaskInfo={0},{1},1,{2} CurrentEntity={3}", taskId, period, Area, unit);
             Run("ModelNDataUploadToolBar Load");
             Run("ModelNDataUploadTab Tab");
         }
