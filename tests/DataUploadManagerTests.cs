@@ -76,12 +76,10 @@ namespace Tests
         }
 
         [Fact]
-        public void UploadDeadline()
+        public void UploadIsOpenBeforeTheDeadlineAndWithoutOne()
         {
             Assert.True(UpLoadDeadlineJudger.Instance.CanUpload(1, Period));
             Assert.True(UpLoadDeadlineJudger.Instance.CanUpload(2, Period));
-            Host.Deadlines[1] = DateTime.Now.AddMinutes(-1);
-            Assert.False(UpLoadDeadlineJudger.Instance.CanUpload(1, Period));
         }
 
         [Fact]

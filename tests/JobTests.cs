@@ -7,6 +7,7 @@ using CaltaFen.ROL.DataState.CSModel;
 using CaltaFen.ROL.FmlCheck.CheckBusiness;
 using CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin;
 using CaltaFen.ROL.UI.Controls;
+using CaltaFen.ROL.Workflow.Report.Comment;
 using CaltaFen.ROL.Workflow.Report.ToDo;
 using Xunit;
 
@@ -111,16 +112,20 @@ namespace Tests
         }
 
         [Fact]
-        public void HistoryOfAReportFlowUnitListsItsFormsWithTheYear()
+        public void HistoryOfAReportFlowUnitListsItsFormsWithTheYearAndWorkflowComments()
         {
             Open();
             Run("ModelNDataUploadTab Select SelectedKeys=A3");
             Run("ModelNDataUploadToolBar Upload FormList=101,102");
+            string groupTag = Manager.GetOperateHistory(1, Period, Area, "A3", RolDataState.Uploaded)[0].GroupTag;
+            Host.Comments.Add(new Comment { ActionId = 1, TaskId = 1, Period = Period, DataAreaCode = Area, EntityKey = "A3",
+                GroupId = groupTag, Comment_FormIds = new List<int> { 102 }, Comment_Content = "利润下降" });
             Run("ModelNDataUploadTab OperateStatistics EntityId=A3 State=Uploaded");
             var row = Assert.Single((List<CSTableTool>)Tab["OperateStatistics"]);
             Assert.Equal("1", row.UploadCount);
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), row.UploadTime.Substring(0, 10));
             Assert.Equal(new[] { "资产负债表", "利润表" }, row.FormNames);
+            Assert.Equal(new[] { "", "利润下降" }, row.Illustrates.Select(i => i.Trim()));
         }
 
         [Fact]
