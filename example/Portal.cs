@@ -82,7 +82,7 @@ namespace Example
         /// which its requests are postbacks). Gives the provider values that changed, by page, and
         /// the messages sent to the domain.
         /// </summary>
-        public Dictionary<string, object> Request(string page, string action, IDictionary<string, object> values)
+        private Dictionary<string, object> Request(string page, string action, IDictionary<string, object> values)
         {
             Model model = Domain.FindModel(page);
             Dictionary<string, string> before = Snapshot();

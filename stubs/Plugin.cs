@@ -96,20 +96,22 @@ namespace CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin
         }
     }
 
+    /// <summary>The tasks chosen for a return, kept between the plug-in's requests.</summary>
     public class RejectCommentCache
     {
+        private IList<CommonWebTableItem> selectedChildTask;
+        private IList<CommonWebTableItem> selectedParentTask;
+
         public bool IsParent { get; set; }
-        public IList<CommonWebTableItem> SelectedChildTask { get; private set; }
-        public IList<CommonWebTableItem> SelectedParentTask { get; private set; }
 
         public void SetSelectedChildTask(IList<CommonWebTableItem> items)
         {
-            SelectedChildTask = items;
+            selectedChildTask = items;
         }
 
         public void SetSelectedParentTask(IList<CommonWebTableItem> items)
         {
-            SelectedParentTask = items;
+            selectedParentTask = items;
         }
     }
 
