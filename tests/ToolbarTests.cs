@@ -96,6 +96,16 @@ namespace Tests
         }
 
         [Fact]
+        public void UploadOfAReportFlowUnitAsksForTheFormsFirst()
+        {
+            Open();
+            Run("ModelNDataUploadTab Select SelectedKeys=A3");
+            Run("ModelNDataUploadToolBar Command Command=Upload");
+            Assert.Equal(true, Bar["NeedSelectForm"]);
+            Assert.Equal(RolDataState.NotUpload, State("A3"));
+        }
+
+        [Fact]
         public void ReturnIsOfferedOnlyOnItsTabs()
         {
             Open();
