@@ -47,13 +47,38 @@ namespace CaltaFen.ROL.DataState
 
         public string[] UploadBatch(Context context, int taskId, string period, string dataAreaCode, List<string> entityKeys, string comment, bool inTransaction)
         {
-            return Upload(context, taskId, null, period, dataAreaCode, entityKeys, comment);
+            return UploadBatch(context, taskId, null, period, dataAreaCode, entityKeys, comment);
         }
 
         /// <summary>Uploads the forms: their returns are cleared, and the unit stays partly returned while other returned forms remain.</summary>
         public string[] UploadBatch(Context context, int taskId, List<int> formIds, string period, string dataAreaCode, List<string> entityKeys, string comment)
         {
-            return Upload(context, taskId, formIds, period, dataAreaCode, entityKeys, comment);
+            IEntityTable table = UnitsTable(context, taskId);
+            bool inOrder = new DataOptions(taskId).UploadInOrder;
+            return Operate(taskId, period, dataAreaCode, entityKeys, RolDataState.Uploaded, comment, formIds, (key, data) =>
+            {
+                if (data.State != RolDataState.NotUpload && data.State != RolDataState.Rejected && data.State != RolDataState.PartRejected)
+                    return false;
+                // 按顺序上报：直接下级须已上报或已确认
+                if (inOrder && table.GetChildRows(key).Any(child =>
+                    {
+                        RolDataState childState = GetCurrentState(taskId, period, dataAreaCode, child.EntityKey);
+                        return childState != RolDataState.Uploaded && childState != RolDataState.Confirmed;
+                    }))
+                    return false;
+                DateTime now = DateTime.Now;
+                if (data.UploadTimes == 0)
+                    data.FirstUploadTime = now;
+                data.LastUploadTime = now;
+                data.UploadTimes++;
+                if (formIds == null)
+                    data.RejectedForms.Clear();
+                else
+                    data.RejectedForms.RemoveAll(formIds.Contains);
+                data.State = data.RejectedForms.Count > 0 ? RolDataState.PartRejected : RolDataState.Uploaded;
+                data.CheckState = Audit(context, taskId, period, dataAreaCode, key);
+                return true;
+            });
         }
 
         public string[] ConfirmBatch(Context context, int taskId, string period, string dataAreaCode, List<string> entityKeys, string comment)
@@ -113,36 +138,6 @@ namespace CaltaFen.ROL.DataState
             List<string> treeOrder = Scope(context, taskId, parentEntityKey, true).Keys.ToList();
             List<string> childrenFirst = entityKeys.OrderByDescending(key => treeOrder.IndexOf(key)).ToList();
             return UploadBatch(context, taskId, period, dataAreaCode, childrenFirst, comment, inTransaction);
-        }
-
-        private string[] Upload(Context context, int taskId, List<int> formIds, string period, string dataAreaCode, List<string> entityKeys, string comment)
-        {
-            IEntityTable table = UnitsTable(context, taskId);
-            bool inOrder = new DataOptions(taskId).UploadInOrder;
-            return Operate(taskId, period, dataAreaCode, entityKeys, RolDataState.Uploaded, comment, formIds, (key, data) =>
-            {
-                if (data.State != RolDataState.NotUpload && data.State != RolDataState.Rejected && data.State != RolDataState.PartRejected)
-                    return false;
-                // 按顺序上报：直接下级须已上报或已确认
-                if (inOrder && table.GetChildRows(key).Any(child =>
-                    {
-                        RolDataState childState = GetCurrentState(taskId, period, dataAreaCode, child.EntityKey);
-                        return childState != RolDataState.Uploaded && childState != RolDataState.Confirmed;
-                    }))
-                    return false;
-                DateTime now = DateTime.Now;
-                if (data.UploadTimes == 0)
-                    data.FirstUploadTime = now;
-                data.LastUploadTime = now;
-                data.UploadTimes++;
-                if (formIds == null)
-                    data.RejectedForms.Clear();
-                else
-                    data.RejectedForms.RemoveAll(formIds.Contains);
-                data.State = data.RejectedForms.Count > 0 ? RolDataState.PartRejected : RolDataState.Uploaded;
-                data.CheckState = Audit(context, taskId, period, dataAreaCode, key);
-                return true;
-            });
         }
 
         /// <summary>
