@@ -207,7 +207,7 @@ namespace Tests
             Run("ModelNDataUploadTab Select SelectedKeys=A2");
             Run("ModelNDataUploadToolBar Command Command=Reject NowCommentState=Reject Comment=redo FormList=102");
             Assert.Equal(RolDataState.PartRejected, State("A2"));
-            Assert.Equal(new[] { "A2" }, ((Dictionary<int, string[]>)Bar["EntityTreeChangeState"])[8]);
+            Assert.Equal(new[] { "A2" }, ((Dictionary<int, string[]>)Bar["EntityTreeChangeState"])[16]);
             Assert.Equal(1, Counts["RejectNum"]);
             Assert.Equal(1, Counts["PartialRejectNum"]);
         }
@@ -228,7 +228,9 @@ namespace Tests
         public void WorkflowBatchRunsTheSelectedGroupsThatOfferTheAction()
         {
             Open();
-            Run("ModelNDataUploadTab Select SelectedIndex=7 SelectedKeys=0,1");
+            Run("ModelNDataUploadTab Select SelectedIndex=5 SelectedKeys=0,1");
+            var enable = (Dictionary<string, bool>)Bar["EnableDic"];
+            Assert.True(enable["Upload"] && enable["Submit"] && enable["Return"]);
             Run("ModelNDataUploadToolBar Command Command=Upload Comment=go");
             Assert.Equal("1 条上报成功。\n1 条未处理，不能对活动【审核】进行【上报】操作。", Bar["AlertMessage"]);
             Assert.True(Host.WorkItems[0].Done);

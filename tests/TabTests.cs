@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using CaltaFen.ROL.DataState;
@@ -42,6 +43,19 @@ namespace Tests
             List<MyTableItem> rows = TabModel.GetAllTableItem();
             Assert.Equal(new[] { 31, 32, 33, 34 }, rows.Select(r => r.Index));
             Assert.Equal("已上报", rows.Last().DataState);
+        }
+
+        [Fact]
+        public void GridQueryFailuresReachTheCaller()
+        {
+            Open();
+            Upload("A1");
+            Exception beyond = Assert.Throws<Exception>(() => Run("ModelNDataUploadTab Uploaded State=Uploaded PageIndex=2"));
+            Assert.Equal("未能获取上报统计数据", beyond.Message);
+
+            Host.Tasks.Single(t => t.ID == 1).MasterEntitiesID.Clear();
+            Exception noUnits = Assert.Throws<Exception>(() => Run("ModelNDataUploadTab Un PageIndex=1"));
+            Assert.Equal("未能获取未上报单位", noUnits.Message);
         }
 
         private CSTableTool History(string unit, string state)

@@ -460,8 +460,7 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 List<StatisticRecord> curTableItem = null;
 
-                // Any failure while querying is swallowed here, so the grid shows an empty list
-                // and PageCount is published as 0 rather than the error reaching the caller.
+                // A failure while querying reaches the caller.
                 try
                 {
                     int statisticCount;
@@ -471,8 +470,9 @@ namespace CaltaFen.ROL.DataState.CSModel
                     // pages.
                     count = (statisticCount % pageSize == 0) ? (statisticCount / pageSize) : (statisticCount / pageSize + 1);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new Exception("未能获取未" + StaticName.Upload + "单位", ex);
                 }
 
                 Provider["PageCount"] = count;
@@ -572,8 +572,8 @@ namespace CaltaFen.ROL.DataState.CSModel
                         if (countNumber > 0)
                         {
                             // Pages are addressed from zero while PageIndex is one-based, so page
-                            // 1 reads element 0. An index beyond the page count throws and is
-                            // swallowed below, leaving an empty grid.
+                            // 1 reads element 0. An index beyond the page count throws, and the
+                            // error reaches the caller.
                             curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId1, period, dataAreaCode1, state, Context, statisticsCount[pageIndex - 1]);
                         }
                         count = countNumber;//总页数
@@ -582,14 +582,15 @@ namespace CaltaFen.ROL.DataState.CSModel
                     {
 
                         // No count check guards this index; an empty key array or an out-of-range
-                        // page throws, the catch swallows it, and count stays 0.
+                        // page throws, and the error reaches the caller.
                         curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId1, period, dataAreaCode1, state, Context, dicKeyArray[pageIndex - 1]);
                         count = dicKeyArray.Length;
                     }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new Exception("未能获取" + StaticName.Upload + "统计数据", ex);
                 }
 
                 Provider["PageCount"] = count;
@@ -1104,8 +1105,13 @@ namespace CaltaFen.ROL.DataState.CSModel
         {
             ModelTDataUploadToolBar tb = Domain.FindModel("ModelNDataUploadToolBar").Origin<ModelTDataUploadToolBar>();
 
-            // Index 7 is past the last tab position of every list built in Init, which holds at
-            // most seven tabs at indexes 0 to 6, so the to-do tab never reaches this branch.
+            // The to-do tab sits at index 5 or 6 as the partial-return tab is shown or not; it is
+            // known as 7 here and in the toolbar.
+            TabItem[] items = Provider["Items"] as TabItem[];
+            int selectedIndex = Convert.ToInt32(Provider["SelectedIndex"]);
+            if (items != null && selectedIndex >= 0 && selectedIndex < items.Length && items[selectedIndex].Name == "TabItem7")
+                Provider["SelectedIndex"] = 7;
+
             if (Convert.ToInt32(Provider["SelectedIndex"]) == 7)//ToDo
             {
                 // 工具栏的状态
@@ -1117,7 +1123,7 @@ namespace CaltaFen.ROL.DataState.CSModel
             }
 
             // The statistics tab is at index 4 in every tab layout, so its toolbar state is fixed.
-            if (Convert.ToInt32(Provider["SelectedIndex"]) == 4)
+            else if (Convert.ToInt32(Provider["SelectedIndex"]) == 4)
             {
                 //插入统计Tab后，需统计隐藏 转报部分退回 提交 退回
                 tb.ItemStateSet("Upload", true, false);

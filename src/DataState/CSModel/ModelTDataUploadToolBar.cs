@@ -816,9 +816,9 @@ namespace CaltaFen.ROL.DataState.CSModel
                 string[] result = formList == null || formList.Count == 0 ?
                                DataUploadManager.Instance.ConfirmBatch(this.Context, TaskID, Period, DataArea, selectedItems, comment) :
                                DataUploadManager.Instance.ConfirmBatch(this.Context, TaskID, formList, Period, DataArea, selectedItems, comment);
-                // An empty or null result skips the statistics refresh and the message entirely,
-                // so a confirm that confirms nothing gives no feedback.
-                if (result != null && result.Length > 0)
+                // A null result skips the statistics refresh and the message; an empty one reports
+                // every selected unit as failed.
+                if (result != null)
                 {
                     this.UpdateStatisticInfo();
 
@@ -993,13 +993,11 @@ namespace CaltaFen.ROL.DataState.CSModel
                         else
                             resultRejectTop.Add(result[i]);
                     }
-                    // Both branches add under key 8. When both lists are non-empty, the second Add
-                    // throws ArgumentException, and the generic catch then reports it after the
-                    // return has already been applied.
+                    // Wholly returned units go under key 8, partly returned ones under key 16.
                     if (resultUnit.Count > 0)
                         treeChange.Add(8, resultUnit.ToArray());
                     if (resultRejectTop.Count > 0)
-                        treeChange.Add(8, resultRejectTop.ToArray());
+                        treeChange.Add(16, resultRejectTop.ToArray());
                     this.Provider["EntityTreeChangeState"] = treeChange;
                 }
                 this.ClearTableSelectItem();

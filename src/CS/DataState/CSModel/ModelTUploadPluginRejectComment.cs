@@ -170,12 +170,8 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                 {
                     foreach (var row in ChildRows)
                     {
-                        // Titles are de-duplicated here but TaskArray still gets one column per
-                        // child row, so with repeated titles the two lists differ in length.
-                        if (!DirectChilds.Contains(row.Title))
-                        {
-                            DirectChilds.Add(row.Title);
-                        }
+                        // One title per child row, as TaskArray has one column per child row.
+                        DirectChilds.Add(row.Title);
                     }
                 }
                 string comment = string.Empty;
