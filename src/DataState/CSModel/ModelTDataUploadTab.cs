@@ -54,8 +54,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 {
                     DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
                     CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
-                    int taskId = taskInfo.TaskId;
-                    return Convert.ToInt32(taskId);
+                    return taskInfo.TaskId;
                 }
                 catch (Exception)
                 {
@@ -76,8 +75,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 {
                     DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
                     CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
-                    string strPeriod = taskInfo.PeriodKeyData;
-                    return strPeriod;
+                    return taskInfo.PeriodKeyData;
                 }
                 catch (Exception)
                 {
@@ -98,8 +96,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 {
                     DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
                     CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
-                    int periodViewId = taskInfo.PeriodViewId;
-                    return Convert.ToInt32(periodViewId);
+                    return taskInfo.PeriodViewId;
                 }
                 catch (Exception)
                 {
@@ -120,8 +117,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 {
                     DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
                     CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
-                    string dataAreaCode = taskInfo.DataAreaCode;
-                    return dataAreaCode;
+                    return taskInfo.DataAreaCode;
                 }
                 catch (Exception)
                 {
@@ -163,7 +159,6 @@ namespace CaltaFen.ROL.DataState.CSModel
             {
                 int schemeId = 0;
                 var defines = DefaultDataAccessProvider.NewRunTimeViewCtlWithAuthority(Context).GetAllFormulaSchemeDefines(TaskID);
-                schemeId = 0;
                 foreach (var define in defines)
                 {
                     if ((schemeId <= 0) && define.AutoExecute)
@@ -426,7 +421,7 @@ namespace CaltaFen.ROL.DataState.CSModel
             DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
             CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
             int taskId = taskInfo.TaskId;
-            string strPeriod = taskInfo.PeriodKeyData;
+            string period = taskInfo.PeriodKeyData;
             string dataAreaCode = taskInfo.DataAreaCode;
             EntityData entityData = (EntityData)m.Provider["CurrentEntity"];
 
@@ -434,15 +429,12 @@ namespace CaltaFen.ROL.DataState.CSModel
             Provider["ViewRejectForms"] = tb.IsUploadEachForm(TaskID);
             // Non-short-circuit & evaluates both null checks; the result is the same as && because
             // both operands are plain comparisons.
-            if ((strPeriod != null) & (dataAreaCode != null))
+            if ((period != null) & (dataAreaCode != null))
             {
                 var myTableItemList = new List<MyTableItem>();
-                int taskId1 = taskId;
-                string period = strPeriod;
-                string dataAreaCode1 = dataAreaCode;
                 // An entity with no key falls back to "0", which is passed on as the starting
                 // point of the unit query.
-                string curEntityKey = ((string)(entityData.EntityId)) ?? "0";
+                string curEntityKey = entityData.EntityId ?? "0";
                 bool allChildren = false;
                 if (Provider["ViewAllChildren"] != null)
                     allChildren = (bool)Provider["ViewAllChildren"];
@@ -464,7 +456,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 try
                 {
                     int statisticCount;
-                    curTableItem = DataUploadManager.Instance.GetUnUploadEntitys(taskId1, period, dataAreaCode1, Context, curEntityKey, allChildren, pageIndex, pageSize, out statisticCount);
+                    curTableItem = DataUploadManager.Instance.GetUnUploadEntitys(taskId, period, dataAreaCode, Context, curEntityKey, allChildren, pageIndex, pageSize, out statisticCount);
                     // Ceiling division into page count: 61 units with a page size of 30 gives 2
                     // remainder 1, so 3 pages; exactly 60 gives 2 pages. A zero total gives 0
                     // pages.
@@ -522,19 +514,16 @@ namespace CaltaFen.ROL.DataState.CSModel
             DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
             CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
             int taskId = taskInfo.TaskId;
-            string strPeriod = taskInfo.PeriodKeyData;
+            string period = taskInfo.PeriodKeyData;
             string dataAreaCode = taskInfo.DataAreaCode;
 
             ModelTDataUploadToolBar tb = Domain.FindModel("ModelNDataUploadToolBar").Origin<ModelTDataUploadToolBar>();
             Provider["ViewRejectForms"] = tb.IsUploadEachForm(TaskID);
-            if ((strPeriod != null) & (dataAreaCode != null))
+            if ((period != null) & (dataAreaCode != null))
             {
                 var myTableItemList = new List<MyTableItem>();
-                int taskId1 = taskId;
-                string period = strPeriod;
-                string dataAreaCode1 = dataAreaCode;
                 EntityData entityData = (EntityData)m.Provider["CurrentEntity"];
-                string curEntityKey = ((string)(entityData.EntityId)) ?? "0";
+                string curEntityKey = entityData.EntityId ?? "0";
                 bool allChildren = false;
                 if (Provider["ViewAllChildren"] != null)
                     allChildren = (bool)Provider["ViewAllChildren"];
@@ -556,15 +545,15 @@ namespace CaltaFen.ROL.DataState.CSModel
                 {
                     Dictionary<string, string> entityTmp;
                     //得到已经按key和分页排序好的数据，这样的话，后面不需要再进行分页，以免重复查询数据库
-                    EntityKeyAndTitleOrderlyDic[] dicKeyArray = DataUploadManager.GetAuthDataKeyInfo(taskId1, Context, curEntityKey,
-                                                allChildren, period, dataAreaCode1, pageSize, out entityTmp);
+                    EntityKeyAndTitleOrderlyDic[] dicKeyArray = DataUploadManager.GetAuthDataKeyInfo(taskId, Context, curEntityKey,
+                                                allChildren, period, dataAreaCode, pageSize, out entityTmp);
                     // Plain state tabs page only the units that match the state, via
                     // GetStatisticsCount; the statistics and partial-return tabs page over every
                     // authorised unit instead.
                     if (isStatisticsOption == false)
                     {
 
-                        Dictionary<int, EntityKeyAndTitleOrderlyDic> statisticsCount = DataUploadManager.Instance.GetStatisticsCount(taskId1, period, dataAreaCode1, state, Context, entityTmp, pageSize);
+                        Dictionary<int, EntityKeyAndTitleOrderlyDic> statisticsCount = DataUploadManager.Instance.GetStatisticsCount(taskId, period, dataAreaCode, state, Context, entityTmp, pageSize);
                         int countNumber = statisticsCount.Count;
 
                         // With no matching units the query is skipped, curTableItem stays null and
@@ -574,7 +563,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                             // Pages are addressed from zero while PageIndex is one-based, so page
                             // 1 reads element 0. An index beyond the page count throws, and the
                             // error reaches the caller.
-                            curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId1, period, dataAreaCode1, state, Context, statisticsCount[pageIndex - 1]);
+                            curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, state, Context, statisticsCount[pageIndex - 1]);
                         }
                         count = countNumber;//总页数
                     }
@@ -583,7 +572,7 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                         // No count check guards this index; an empty key array or an out-of-range
                         // page throws, and the error reaches the caller.
-                        curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId1, period, dataAreaCode1, state, Context, dicKeyArray[pageIndex - 1]);
+                        curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, state, Context, dicKeyArray[pageIndex - 1]);
                         count = dicKeyArray.Length;
                     }
 
@@ -801,7 +790,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                     Context.LogOutsideTransaction(LogUtils.NewLogInfo(LogKind.Err, "上报时审核出错",
                         (ex.Message + "\r\n" + ex.StackTrace), CaltaFen.Nep.Context.GetRolContext(Context).UserID,
                         "在线客户端上报"));
-                    Provider["Info"] = string.Format("审核出现异常。");
+                    Provider["Info"] = "审核出现异常。";
                 }
             }
         }
@@ -850,21 +839,18 @@ namespace CaltaFen.ROL.DataState.CSModel
             DataInputEntityTreeModel m = Domain.FindModel("ModelNDataInputEntityTree").Origin<DataInputEntityTreeModel>();
             CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo taskInfo = (CaltaFen.ROL.UI.EntityTree.DataInputEntityTreeModel.TaskInfo)m.Provider["TaskInfo"];
             int taskId = taskInfo.TaskId;
-            string strPeriod = taskInfo.PeriodKeyData;
+            string period = taskInfo.PeriodKeyData;
             string dataAreaCode = taskInfo.DataAreaCode;
             EntityData entityData = (EntityData)m.Provider["CurrentEntity"];
-            if ((strPeriod != null) & (dataAreaCode != null))
+            if ((period != null) & (dataAreaCode != null))
             {
                 var myTableItemList = new List<MyTableItem>();
-                int taskId1 = taskId;
-                string period = strPeriod;
-                string dataAreaCode1 = dataAreaCode;
-                string curEntityKey = ((string)(entityData.EntityId)) ?? "0";
+                string curEntityKey = entityData.EntityId ?? "0";
                 bool allChildren = false;
                 if (Provider["ViewAllChildren"] != null)
                     allChildren = (bool)Provider["ViewAllChildren"];
 
-                List<StatisticRecord> curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId1, period, dataAreaCode1, RolDataState.All, Context, curEntityKey, allChildren);
+                List<StatisticRecord> curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, RolDataState.All, Context, curEntityKey, allChildren);
 
                 // Ceiling page count, for example 45 records with pageSize 30 gives 2 pages.
                 int count = curTableItem.Count / pageSize;

@@ -82,10 +82,9 @@ namespace CaltaFen.ROL.DataState.CSModel
                     var taskInfo = entityTreeModel.Provider["TaskInfo"] as DataInputEntityTreeModel.TaskInfo;
                     // The TaskInfo is not checked for null, so any failure to reach it surfaces as
                     // the generic message below.
-                    int taskId = taskInfo.TaskId;
-                    return Convert.ToInt32(taskId);
+                    return taskInfo.TaskId;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     throw new Exception("未能获取当前任务");
                 }
@@ -118,10 +117,9 @@ namespace CaltaFen.ROL.DataState.CSModel
                 {
                     var entityTreeModel = this.Domain.FindModel("ModelNDataInputEntityTree").Origin<CaltaFen.ROL.UI.EntityTree.New.DataInputEntityTreeModel>();
                     var taskInfo = entityTreeModel.Provider["TaskInfo"] as DataInputEntityTreeModel.TaskInfo;
-                    string DataArea = taskInfo.DataAreaCode;
-                    return DataArea;
+                    return taskInfo.DataAreaCode;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     throw new Exception("未能获取当前数据分区");
                 }

@@ -48,9 +48,9 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
             IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> widgets = ConvertToItem(service.GetAllUploadedTasks(
                 Convert.ToInt32(
                 Provider["PluginTask"]),
-                ((object)Provider["Period"]).ToString(),
-                ((object)Provider["DataAreaCode"]).ToString(),
-                ((object)Provider["EntityKey"]).ToString(),
+                Provider["Period"].ToString(),
+                Provider["DataAreaCode"].ToString(),
+                Provider["EntityKey"].ToString(),
                 ref isChildEntity));
             if (widgets.Count > 0)
             {
@@ -58,9 +58,9 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                 // other value leaves the cache untouched and only shows a message.
                 if (service.IsChildEntity(
                     Convert.ToInt32(Provider["PluginTask"]),
-                    ((object)Provider["Period"]).ToString(),
-                    ((object)Provider["DataAreaCode"]).ToString(),
-                    ((object)Provider["EntityKey"]).ToString()) == 2)
+                    Provider["Period"].ToString(),
+                    Provider["DataAreaCode"].ToString(),
+                    Provider["EntityKey"].ToString()) == 2)
                 {
                     //子下级
                     ParamCacheController.IsParent = false;
@@ -72,9 +72,9 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                 }
                 else if (service.IsChildEntity(
                     Convert.ToInt32(Provider["PluginTask"]),
-                    ((object)Provider["Period"]).ToString(),
-                    ((object)Provider["DataAreaCode"]).ToString(),
-                    ((object)Provider["EntityKey"]).ToString()) == 1)
+                    Provider["Period"].ToString(),
+                    Provider["DataAreaCode"].ToString(),
+                    Provider["EntityKey"].ToString()) == 1)
                 {
                     //本单位
                     ParamCacheController.SetSelectedParentTask(widgets);
@@ -139,7 +139,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                 }
                 //获取实体标题，以及实体上报状态
                 //当前主体实体包含期间实体时，应该不取有期间时间的实体查询视图
-                string EntityKey = ((object)Provider["EntityKey"]).ToString();
+                string EntityKey = Provider["EntityKey"].ToString();
                 int masterEntityViewId = 0;
                 // The last view that is not tied to a period table wins, so with several such
                 // views the later one in MasterEntitiesID is used.
@@ -158,10 +158,9 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                     throw new Exception("获取主控实体的实体视图出错");
                 }
                 CaltaFen.ROL.DataAccess.IEntityTable entityTable = GetEntityTable(masterEntityViewId);
-                IList<CaltaFen.ROL.DataAccess.IDataRow> ChildRows = new List<CaltaFen.ROL.DataAccess.IDataRow>();
-                // The null check below does not protect line 168 and the inner loop, which read
-                // ChildRows.Count and enumerate it unguarded.
-                ChildRows = entityTable.GetChildRows(EntityKey);
+                // The null check below does not protect the TaskArray rows and the inner loop, which
+                // read ChildRows.Count and enumerate it unguarded.
+                IList<CaltaFen.ROL.DataAccess.IDataRow> ChildRows = entityTable.GetChildRows(EntityKey);
                 CaltaFen.ROL.DataAccess.IDataRow dataRow = entityTable.FindByEntityKey(EntityKey);
                 // The current unit's own title always comes first, so column 0 of TaskArray lines
                 // up with the first entry of DirectChilds.
@@ -260,7 +259,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
         {
             try
             {
-                string period = ((object)Provider["Period"]).ToString();
+                string period = Provider["Period"].ToString();
                 return new com.miletra.period.PeriodWrapper(period).GetLastestDate();
             }
             catch (Exception)
