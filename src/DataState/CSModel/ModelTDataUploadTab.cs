@@ -474,9 +474,7 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 if (curTableItem.Count > 0)
                 {
-                    // The row count is capped at 30 independently of pageSize, so raising pageSize
-                    // alone does not show more rows per page.
-                    for (int i = 0; i < 30; i++)
+                    for (int i = 0; i < pageSize; i++)
                     {
                         if (i >= curTableItem.Count)
                             break;
@@ -589,7 +587,7 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 if (curTableItem.Count > 0)
                 {
-                    for (int i = 0; i < 30; i++)
+                    for (int i = 0; i < pageSize; i++)
                     {
                         if (i >= curTableItem.Count)
                             break;

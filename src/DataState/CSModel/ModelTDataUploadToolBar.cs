@@ -614,7 +614,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                     }
                     this.SendMessage(message);
                     var treeChange = new Dictionary<int, string[]>();
-                    treeChange.Add(2, successUploadItems);
+                    treeChange.Add((int)RolDataState.Uploaded, successUploadItems);
                     this.Provider["EntityTreeChangeState"] = treeChange;
                     // Clearing the selected keys stops a later action from acting on units already
                     // processed.
@@ -754,10 +754,10 @@ namespace CaltaFen.ROL.DataState.CSModel
                     }
                     this.SendMessage(message);
                 }
-                // Key 2 of the tree-change map carries the keys that succeeded, so the entity tree
-                // can restyle only those units.
+                // The tree-change map carries the keys that succeeded, so the entity tree can
+                // restyle only those units.
                 var treeChange = new Dictionary<int, string[]>();
-                treeChange.Add(2, result);
+                treeChange.Add((int)RolDataState.Uploaded, result);
                 this.Provider["EntityTreeChangeState"] = treeChange;
                 this.ClearTableSelectItem();
             }
@@ -833,8 +833,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                     var treeChange = new Dictionary<int, string[]>();
                     if (result.Length > 0)
                     {
-                        // Key 4 of the tree-change map carries the confirmed keys.
-                        treeChange.Add(4, result);
+                        treeChange.Add((int)RolDataState.Confirmed, result);
                         this.Provider["EntityTreeChangeState"] = treeChange;
                         this.ClearTableSelectItem();
                     }
@@ -906,7 +905,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 }
                 this.SendMessage(message);
                 var treeChange = new Dictionary<int, string[]>();
-                treeChange.Add(4, result);
+                treeChange.Add((int)RolDataState.Confirmed, result);
                 this.Provider["EntityTreeChangeState"] = treeChange;
                 this.ClearTableSelectItem();
             }
@@ -991,11 +990,12 @@ namespace CaltaFen.ROL.DataState.CSModel
                         else
                             resultRejectTop.Add(result[i]);
                     }
-                    // Wholly returned units go under key 8, partly returned ones under key 16.
+                    // Wholly returned units go under Rejected, partly returned ones under
+                    // PartRejected.
                     if (resultUnit.Count > 0)
-                        treeChange.Add(8, resultUnit.ToArray());
+                        treeChange.Add((int)RolDataState.Rejected, resultUnit.ToArray());
                     if (resultRejectTop.Count > 0)
-                        treeChange.Add(16, resultRejectTop.ToArray());
+                        treeChange.Add((int)RolDataState.PartRejected, resultRejectTop.ToArray());
                     this.Provider["EntityTreeChangeState"] = treeChange;
                 }
                 this.ClearTableSelectItem();
@@ -1106,7 +1106,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                         );
                 }
                 var treeChange = new Dictionary<int, string[]>();
-                treeChange.Add(8, result);
+                treeChange.Add((int)RolDataState.Rejected, result);
                 this.Provider["EntityTreeChangeState"] = treeChange;
                 this.ClearTableSelectItem();
             }
