@@ -231,7 +231,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                     OnOutPutErrorInfo(Provider["EntityId"].ToString());
                     return;
                 case "OperateStatistics":
-                    Provider["OperateStatistics"] = OperateStatisitcs();
+                    Provider["OperateStatistics"] = OperateStatistics();
                     return;
                 case "PartialReject":
                     isStatisticsOption = true;
@@ -257,7 +257,7 @@ namespace CaltaFen.ROL.DataState.CSModel
         /// flow type: per-form comments, a whole-unit row followed by form rows, or a single
         /// whole-unit row.
         /// </summary>
-        private List<CSTableTool> OperateStatisitcs()
+        private List<CSTableTool> OperateStatistics()
         {
             RolDataState state = RolDataState.Uploaded;
             string entityId = Provider["EntityId"].ToString();
@@ -306,8 +306,8 @@ namespace CaltaFen.ROL.DataState.CSModel
                 for (int i = 0; i < list.Count; i++)
                 {
                     OperateHistoryRecord ohr = list[i];
-                    var isWhollyCommentext = ohr.WhollyComment != null;
-                    if ((isWhollyCommentext))
+                    var hasWhollyComment = ohr.WhollyComment != null;
+                    if (hasWhollyComment)
                     {
 
                         // A record that has a whole-unit comment but no form map is left out of
@@ -450,13 +450,13 @@ namespace CaltaFen.ROL.DataState.CSModel
                 }
                 pageIndex = (int)Provider["PageIndex"];
 
-                List<StatisticRecord> curTableItem = null;
+                List<StatisticRecord> statisticRecords = null;
 
                 // A failure while querying reaches the caller.
                 try
                 {
                     int statisticCount;
-                    curTableItem = DataUploadManager.Instance.GetUnUploadEntitys(taskId, period, dataAreaCode, Context, curEntityKey, allChildren, pageIndex, pageSize, out statisticCount);
+                    statisticRecords = DataUploadManager.Instance.GetUnUploadEntitys(taskId, period, dataAreaCode, Context, curEntityKey, allChildren, pageIndex, pageSize, out statisticCount);
                     // Ceiling division into page count: 61 units with a page size of 30 gives 2
                     // remainder 1, so 3 pages; exactly 60 gives 2 pages. A zero total gives 0
                     // pages.
@@ -469,19 +469,19 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 Provider["PageCount"] = count;
 
-                if (curTableItem == null)
+                if (statisticRecords == null)
                     return new List<MyTableItem>();
 
-                if (curTableItem.Count > 0)
+                if (statisticRecords.Count > 0)
                 {
                     for (int i = 0; i < pageSize; i++)
                     {
-                        if (i >= curTableItem.Count)
+                        if (i >= statisticRecords.Count)
                             break;
 
                         MyTableItem temp = new MyTableItem();
 
-                        StatisticRecord record = curTableItem[i];
+                        StatisticRecord record = statisticRecords[i];
                         // Index restarts at 1 on every page because it is taken from the position
                         // within the returned page, not from the overall position.
                         temp.Index = i + 1;
@@ -537,7 +537,7 @@ namespace CaltaFen.ROL.DataState.CSModel
                 }
                 pageIndex = (int)Provider["PageIndex"];
 
-                List<StatisticRecord> curTableItem = null;//上报统计数据
+                List<StatisticRecord> statisticRecords = null;//上报统计数据
 
                 try
                 {
@@ -554,14 +554,14 @@ namespace CaltaFen.ROL.DataState.CSModel
                         Dictionary<int, EntityKeyAndTitleOrderlyDic> statisticsCount = DataUploadManager.Instance.GetStatisticsCount(taskId, period, dataAreaCode, state, Context, entityTmp, pageSize);
                         int countNumber = statisticsCount.Count;
 
-                        // With no matching units the query is skipped, curTableItem stays null and
+                        // With no matching units the query is skipped, statisticRecords stays null and
                         // an empty list is returned with a page count of 0.
                         if (countNumber > 0)
                         {
                             // Pages are addressed from zero while PageIndex is one-based, so page
                             // 1 reads element 0. An index beyond the page count throws, and the
                             // error reaches the caller.
-                            curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, state, Context, statisticsCount[pageIndex - 1]);
+                            statisticRecords = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, state, Context, statisticsCount[pageIndex - 1]);
                         }
                         count = countNumber;//总页数
                     }
@@ -570,7 +570,7 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                         // No count check guards this index; an empty key array or an out-of-range
                         // page throws, and the error reaches the caller.
-                        curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, state, Context, dicKeyArray[pageIndex - 1]);
+                        statisticRecords = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, state, Context, dicKeyArray[pageIndex - 1]);
                         count = dicKeyArray.Length;
                     }
 
@@ -582,19 +582,19 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 Provider["PageCount"] = count;
 
-                if (curTableItem == null)
+                if (statisticRecords == null)
                     return new List<MyTableItem>();
 
-                if (curTableItem.Count > 0)
+                if (statisticRecords.Count > 0)
                 {
                     for (int i = 0; i < pageSize; i++)
                     {
-                        if (i >= curTableItem.Count)
+                        if (i >= statisticRecords.Count)
                             break;
 
                         MyTableItem temp = new MyTableItem();
 
-                        StatisticRecord record = curTableItem[i];
+                        StatisticRecord record = statisticRecords[i];
                         temp.Index = i + 1;
 
                         temp.EntityCode = record.EntityKey;
@@ -848,11 +848,11 @@ namespace CaltaFen.ROL.DataState.CSModel
                 if (Provider["ViewAllChildren"] != null)
                     allChildren = (bool)Provider["ViewAllChildren"];
 
-                List<StatisticRecord> curTableItem = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, RolDataState.All, Context, curEntityKey, allChildren);
+                List<StatisticRecord> statisticRecords = DataUploadManager.Instance.GetStatisticsByState(taskId, period, dataAreaCode, RolDataState.All, Context, curEntityKey, allChildren);
 
                 // Ceiling page count, for example 45 records with pageSize 30 gives 2 pages.
-                int count = curTableItem.Count / pageSize;
-                if (curTableItem.Count % pageSize != 0)
+                int count = statisticRecords.Count / pageSize;
+                if (statisticRecords.Count % pageSize != 0)
                     count++;
 
 
@@ -872,18 +872,18 @@ namespace CaltaFen.ROL.DataState.CSModel
 
                 // More than one page of records: only the slice for the current page is mapped,
                 // and Index keeps the overall position, so page 2 starts at 31.
-                if ((curTableItem.Count > 0) && (curTableItem.Count > pageSize))
+                if ((statisticRecords.Count > 0) && (statisticRecords.Count > pageSize))
                 {
                     int startIndex = 0;
                     if (pageIndex > 0)
                     {
                         startIndex = ((pageIndex - 1) * pageSize);
                     }
-                    for (int i = startIndex; (i < curTableItem.Count && i < (startIndex + pageSize)); i++)
+                    for (int i = startIndex; (i < statisticRecords.Count && i < (startIndex + pageSize)); i++)
                     {
                         MyTableItem temp = new MyTableItem();
 
-                        var record = curTableItem[i];
+                        var record = statisticRecords[i];
                         temp.Index = i + 1;
 
 
@@ -928,13 +928,13 @@ namespace CaltaFen.ROL.DataState.CSModel
                     }
                 }
                 else //获取最后一页
-                    if ((curTableItem.Count > 0) && (curTableItem.Count <= pageSize))
+                    if ((statisticRecords.Count > 0) && (statisticRecords.Count <= pageSize))
                     {
-                        for (int i = 0; i < curTableItem.Count; i++)
+                        for (int i = 0; i < statisticRecords.Count; i++)
                         {
                             MyTableItem temp = new MyTableItem();
 
-                            var record = curTableItem[i];
+                            var record = statisticRecords[i];
                             temp.Index = i + 1;
 
                             temp.Gid = record.EntityKey;

@@ -529,7 +529,7 @@ namespace CaltaFen.ROL.DataState.CSModel
             }
         }
 
-        private void WfComfirm()
+        private void WfConfirm()
         {
             this.Domain.SetUserData("NowCommantState", WorkflowConst.ActionId_Check);
             this.OnComment();
@@ -777,7 +777,7 @@ namespace CaltaFen.ROL.DataState.CSModel
             int index = Convert.ToInt32(uploadTabProvider["SelectedIndex"]);
             if (index == 7)
             {
-                WfComfirm();
+                WfConfirm();
                 return;
             }
             else
@@ -981,21 +981,21 @@ namespace CaltaFen.ROL.DataState.CSModel
                     // The states are read back after the return, and states[i] is assumed to line
                     // up with result[i] by position.
                     var states = DataUploadManager.Instance.GetEntitiesState(this.TaskID, this.Period, this.DataArea, result);
-                    var resultUnit = new List<string>();
-                    var resultRejectTop = new List<string>();
+                    var rejectedUnits = new List<string>();
+                    var partRejectedUnits = new List<string>();
                     for (int i = 0; i < result.Length; i++)
                     {
                         if (states[i] == Constants.Reject)
-                            resultUnit.Add(result[i]);
+                            rejectedUnits.Add(result[i]);
                         else
-                            resultRejectTop.Add(result[i]);
+                            partRejectedUnits.Add(result[i]);
                     }
                     // Wholly returned units go under Rejected, partly returned ones under
                     // PartRejected.
-                    if (resultUnit.Count > 0)
-                        treeChange.Add((int)RolDataState.Rejected, resultUnit.ToArray());
-                    if (resultRejectTop.Count > 0)
-                        treeChange.Add((int)RolDataState.PartRejected, resultRejectTop.ToArray());
+                    if (rejectedUnits.Count > 0)
+                        treeChange.Add((int)RolDataState.Rejected, rejectedUnits.ToArray());
+                    if (partRejectedUnits.Count > 0)
+                        treeChange.Add((int)RolDataState.PartRejected, partRejectedUnits.ToArray());
                     this.Provider["EntityTreeChangeState"] = treeChange;
                 }
                 this.ClearTableSelectItem();
@@ -1221,7 +1221,7 @@ namespace CaltaFen.ROL.DataState.CSModel
             var dutyInfo = new StringBuilder();
             // Groups without a usable entry for this action are dropped here, and their node
             // titles are collected once each into dutyInfo for the message below.
-            var workItemsInfos = FlitrateWfGroup(groups, actionId, dutyInfo);
+            var workItemsInfos = FilterWfGroup(groups, actionId, dutyInfo);
             int successItemCount = 0;//成功执行的待办个数
             foreach (var workItemsInfo in workItemsInfos)
             {
@@ -1314,7 +1314,7 @@ namespace CaltaFen.ROL.DataState.CSModel
         /// 过滤有权限执行的待办
         /// </summary>
         /// <param name="dutyInfo">输出没有权限执行的活动信息</param>
-        private List<WorkItemsInfo> FlitrateWfGroup(List<WorkItemGroup> workItemGroups, int actionId, StringBuilder dutyInfo)
+        private List<WorkItemsInfo> FilterWfGroup(List<WorkItemGroup> workItemGroups, int actionId, StringBuilder dutyInfo)
         {
             // This set keeps each node title to a single mention in dutyInfo, however many groups
             // share it.

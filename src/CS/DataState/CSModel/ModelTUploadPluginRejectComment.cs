@@ -22,7 +22,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                     // when they belong to a subordinate, the reverse of the IsParent flag.
                     int isParent = ParamCacheController.IsParent ? 0 : 1;
                     IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> selectedItems = Provider["TaskItem"] as IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem>;
-                    IDictionary<int, string> Items = new Dictionary<int, string>();
+                    IDictionary<int, string> comments = new Dictionary<int, string>();
                     // selectedItems comes from the "TaskItem" slot that InitReject fills; if that
                     // slot holds no list of this type, the cast yields null and the loop throws.
                     foreach (var itemSelected in selectedItems)
@@ -30,11 +30,11 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                         // Dictionary.Add throws on a repeated key, so two selected items with the
                         // same Code fail the whole submit; a non-numeric Code throws in
                         // Convert.ToInt32.
-                        Items.Add(Convert.ToInt32(itemSelected.Code), itemSelected.Comment);
+                        comments.Add(Convert.ToInt32(itemSelected.Code), itemSelected.Comment);
                     }
-                    IDictionary<int, IDictionary<int, string>> Items_ = new Dictionary<int, IDictionary<int, string>>();
-                    Items_.Add(isParent, Items);
-                    SendMessage(typeof(CaltaFen.ROL.DataState.MSGComment).FullName, new CaltaFen.ROL.DataState.MSGComment("DataUpLoadPlugin_Reject", Items_));
+                    IDictionary<int, IDictionary<int, string>> commentsBySide = new Dictionary<int, IDictionary<int, string>>();
+                    commentsBySide.Add(isParent, comments);
+                    SendMessage(typeof(CaltaFen.ROL.DataState.MSGComment).FullName, new CaltaFen.ROL.DataState.MSGComment("DataUpLoadPlugin_Reject", commentsBySide));
                     break;
             }
         }
@@ -45,14 +45,14 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
 
             bool isChildEntity = false;
 
-            IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> widgets = ConvertToItem(service.GetAllUploadedTasks(
+            IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> taskItems = ConvertToItem(service.GetAllUploadedTasks(
                 Convert.ToInt32(
                 Provider["PluginTask"]),
                 Provider["Period"].ToString(),
                 Provider["DataAreaCode"].ToString(),
                 Provider["EntityKey"].ToString(),
                 ref isChildEntity));
-            if (widgets.Count > 0)
+            if (taskItems.Count > 0)
             {
                 // A result of 2 is handled as a subordinate unit and 1 as the current unit; any
                 // other value leaves the cache untouched and only shows a message.
@@ -66,8 +66,8 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                     ParamCacheController.IsParent = false;
                     // The cache flag and the selected list are set together so that RejectSubmit
                     // later keys the comments by the right side.
-                    ParamCacheController.SetSelectedChildTask(widgets);
-                    Provider["TaskItem"] = widgets;
+                    ParamCacheController.SetSelectedChildTask(taskItems);
+                    Provider["TaskItem"] = taskItems;
                     return;
                 }
                 else if (service.IsChildEntity(
@@ -77,9 +77,9 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                     Provider["EntityKey"].ToString()) == 1)
                 {
                     //本单位
-                    ParamCacheController.SetSelectedParentTask(widgets);
+                    ParamCacheController.SetSelectedParentTask(taskItems);
                     ParamCacheController.IsParent = true;
-                    Provider["TaskItem"] = widgets;
+                    Provider["TaskItem"] = taskItems;
                     return;
                 }
                 else
@@ -124,7 +124,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
             int taskId = Convert.ToInt32(Provider["PluginTask"]);
             //获取插件服务
             var service = CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.UploadPluginManager.NewInstance(this.ROLContext);
-            List<string> AllDataStates = new List<string>();
+            List<string> TaskTitles = new List<string>();
             List<string> DirectChilds = new List<string>();
             if (service.CanUploadControl)
             {
@@ -180,13 +180,13 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                 // children give a 3 by 3 grid.
                 CSTaskArray[][] TaskArray = new CSTaskArray[taskAll.Count][];
                 int i = 0;
-                foreach (var all in taskAll)
+                foreach (var task in taskAll)
                 {
-                    AllDataStates.Add(all.Title);
+                    TaskTitles.Add(task.Title);
                     TaskArray[i] = new CSTaskArray[ChildRows.Count + 1];
                     // The comment variable is shared and overwritten by every GetCurrentState
                     // call, so each cell must copy it right after its own call.
-                    CaltaFen.ROL.DataState.RolDataState dataState = CaltaFen.ROL.DataState.DataUploadManager.Instance.GetCurrentState(all.ID, currentPeriod.ToString(), currentDataAreaCode.ToString(), EntityKey, ref comment);
+                    CaltaFen.ROL.DataState.RolDataState dataState = CaltaFen.ROL.DataState.DataUploadManager.Instance.GetCurrentState(task.ID, currentPeriod.ToString(), currentDataAreaCode.ToString(), EntityKey, ref comment);
                     TaskArray[i][0] = new CSTaskArray();
                     // The raw enum name is stored here, not the text from GetTaskState.
                     TaskArray[i][0].State = dataState.ToString();
@@ -194,7 +194,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                     int j = 1;
                     foreach (var child in ChildRows)
                     {
-                        CaltaFen.ROL.DataState.RolDataState childDataState = CaltaFen.ROL.DataState.DataUploadManager.Instance.GetCurrentState(all.ID, currentPeriod.ToString(), currentDataAreaCode.ToString(), child.EntityKey.ToString(), ref comment);
+                        CaltaFen.ROL.DataState.RolDataState childDataState = CaltaFen.ROL.DataState.DataUploadManager.Instance.GetCurrentState(task.ID, currentPeriod.ToString(), currentDataAreaCode.ToString(), child.EntityKey.ToString(), ref comment);
                         TaskArray[i][j] = new CSTaskArray();
                         TaskArray[i][j].State = childDataState.ToString();
                         TaskArray[i][j].Comment = comment;
@@ -204,7 +204,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                 }
                 //传给客户端
                 Provider["TaskArray"] = TaskArray;
-                Provider["TaskTitles"] = AllDataStates;
+                Provider["TaskTitles"] = TaskTitles;
                 Provider["DirectChilds"] = DirectChilds;
             }
 
