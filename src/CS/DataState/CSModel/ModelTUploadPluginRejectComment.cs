@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Collections;
 using System.Collections.Generic;
+using CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin;
 
 namespace CaltaFen.ROL.CS.DataState.CSModel
 {
@@ -21,7 +22,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
                     // The key is 0 when the cache marks the tasks as the current unit's own and 1
                     // when they belong to a subordinate, the reverse of the IsParent flag.
                     int isParent = ParamCacheController.IsParent ? 0 : 1;
-                    IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> selectedItems = Provider["TaskItem"] as IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem>;
+                    IList<CommonWebTableItem> selectedItems = Provider["TaskItem"] as IList<CommonWebTableItem>;
                     IDictionary<int, string> comments = new Dictionary<int, string>();
                     // selectedItems comes from the "TaskItem" slot that InitReject fills; if that
                     // slot holds no list of this type, the cast yields null and the loop throws.
@@ -41,11 +42,11 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
 
         private void InitReject()
         {
-            var service = CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.UploadPluginManager.NewInstance(this.ROLContext);
+            var service = UploadPluginManager.NewInstance(this.ROLContext);
 
             bool isChildEntity = false;
 
-            IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> taskItems = ConvertToItem(service.GetAllUploadedTasks(
+            IList<CommonWebTableItem> taskItems = ConvertToItem(service.GetAllUploadedTasks(
                 Convert.ToInt32(
                 Provider["PluginTask"]),
                 Provider["Period"].ToString(),
@@ -93,21 +94,21 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
             Provider["ShowMessage"] = "暂无上报任务！";
         }
 
-        public CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.RejectCommentCache ParamCacheController
+        public RejectCommentCache ParamCacheController
         {
             get
             {
-                return CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.ParamCacheManager.GetCacheController();
+                return ParamCacheManager.GetCacheController();
             }
         }
 
-        private IList<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> ConvertToItem(IList<CaltaFen.ROL.Definitions.TaskDefine> taskDefines)
+        private IList<CommonWebTableItem> ConvertToItem(IList<CaltaFen.ROL.Definitions.TaskDefine> taskDefines)
         {
-            List<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem> webItems = new List<CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem>();
+            List<CommonWebTableItem> webItems = new List<CommonWebTableItem>();
 
             foreach (var taskDefine in taskDefines)
             {
-                CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem itemWeb = new CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.CommonWebTableItem();
+                CommonWebTableItem itemWeb = new CommonWebTableItem();
                 itemWeb.Gid = taskDefine.ID.ToString();
                 itemWeb.Title = taskDefine.Title;
                 itemWeb.Code = taskDefine.ID.ToString();
@@ -123,7 +124,7 @@ namespace CaltaFen.ROL.CS.DataState.CSModel
         {
             int taskId = Convert.ToInt32(Provider["PluginTask"]);
             //获取插件服务
-            var service = CaltaFen.ROL.Portal.Modules.DataInput.FmlPlugin.DataUploadPlugin.UploadPluginManager.NewInstance(this.ROLContext);
+            var service = UploadPluginManager.NewInstance(this.ROLContext);
             List<string> TaskTitles = new List<string>();
             List<string> DirectChilds = new List<string>();
             if (service.CanUploadControl)
